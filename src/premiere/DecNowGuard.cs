@@ -172,7 +172,7 @@ internal sealed class PremiereGuard : Form {
 
   protected override void OnPaint(PaintEventArgs args) {
     base.OnPaint(args);
-    float s = DeviceDpi / 96F;
+    float s = args.Graphics.DpiX / 96F;
     using (Pen pen = new Pen(border)) args.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
     using (Brush brush = new SolidBrush(accent)) {
       args.Graphics.FillRectangle(brush, 1F, 1F, ClientSize.Width - 2, 3F * s);
@@ -265,7 +265,7 @@ internal sealed class PremiereGuard : Form {
       Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
       form = new PremiereGuard(parent, editor, editorPid, args[1], args[2] == "light", args[3] == "pt", args[3] == "es",
         Environment.GetEnvironmentVariable("DECNOW_PALETTE") ?? "warm");
-      form.Show(new EditorOwner(editor));
+      if (Type.GetType("Mono.Runtime") == null) form.Show(new EditorOwner(editor));
       Application.Run(form);
       return 0;
     } catch (Exception error) {
