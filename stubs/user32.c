@@ -44,7 +44,7 @@ int IsWindowVisible(intptr_t window) {
 }
 
 int IsWindowEnabled(intptr_t window) {
-  Atom type; int format; unsigned long count, left; unsigned char *data = NULL;
+  Atom type = None; int format; unsigned long count, left; unsigned char *data = NULL;
   if (!IsWindow(window)) return 0;
   XGetWindowProperty(begin(), window, disabled(), 0, 1, False, AnyPropertyType, &type, &format, &count, &left, &data);
   if (data) XFree(data);
@@ -82,8 +82,9 @@ intptr_t GetWindow(intptr_t window, uint32_t relation) {
 int GetWindowRect(intptr_t window, Rect *rect) {
   XWindowAttributes a; Window child;
   int x = 0, y = 0;
-  if (!window || !XGetWindowAttributes(begin(), window, &a) ||
-      !XTranslateCoordinates(display, window, a.root, -a.border_width, -a.border_width, &x, &y, &child)) a.width = a.height = 0;
+  Display *d = begin();
+  if (!window || !XGetWindowAttributes(d, window, &a) ||
+      !XTranslateCoordinates(d, window, a.root, -a.border_width, -a.border_width, &x, &y, &child)) a.width = a.height = 0;
   rect->left = x; rect->top = y; rect->right = x + a.width; rect->bottom = y + a.height;
   return end(a.width > 0);
 }

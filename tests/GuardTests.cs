@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,7 +32,7 @@ public sealed class GuardTests : IDisposable {
   }
 
   private long[] Premiere(string option = "") {
-    return Start(Path.Combine(Stubs, "Adobe Premiere Pro.exe"), option).StandardOutput.ReadLine().Split(' ').Select(long.Parse).ToArray();
+    return Array.ConvertAll(Start(Path.Combine(Stubs, "Adobe Premiere Pro.exe"), option).StandardOutput.ReadLine().Split(' '), long.Parse);
   }
 
   private Process Guard(string arguments, out string line) {
@@ -53,14 +52,17 @@ public sealed class GuardTests : IDisposable {
 
   // Visible windows named DecNow: id, x, y, width, height.
   private static List<long[]> Windows() {
-    string[] values = Run("xdotool", "search --onlyvisible --name ^DecNow$ getwindowgeometry --shell %@")
-      .Split('\n').Where(l => l.Contains("=") && !l.StartsWith("SCREEN")).Select(l => l.Split('=')[1]).ToArray();
-    return Enumerable.Range(0, values.Length / 5).Select(i => values.Skip(i * 5).Take(5).Select(long.Parse).ToArray()).ToList();
+    List<long> values = new List<long>();
+    foreach (string line in Run("xdotool", "search --onlyvisible --name ^DecNow$ getwindowgeometry --shell %@").Split('\n'))
+      if (line.Contains("=") && !line.StartsWith("SCREEN")) values.Add(long.Parse(line.Substring(line.IndexOf('=') + 1)));
+    List<long[]> windows = new List<long[]>();
+    for (int i = 0; i + 5 <= values.Count; i += 5) windows.Add(values.GetRange(i, 5).ToArray());
+    return windows;
   }
 
   private static long[] Confirmation() {
     for (int i = 0; i < 50; i++, Thread.Sleep(100)) {
-      long[] box = Windows().FirstOrDefault(w => w[3] != 580 && w[4] > 80);
+      long[] box = Windows().Find(delegate(long[] window) { return window[3] != 580 && window[4] > 80; });
       if (box != null) return box;
     }
     throw new TimeoutException("no confirmation");
@@ -78,7 +80,7 @@ public sealed class GuardTests : IDisposable {
   }
 
   public void Dispose() {
-    foreach (Process process in started) if (!process.HasExited) process.Kill();
+    foreach (Process process in started) if (!process.HasExited) { process.Kill(); process.WaitForExit(); }
   }
 
   [Fact]
@@ -93,14 +95,15 @@ public sealed class GuardTests : IDisposable {
   [Fact]
   public void ShowsStageLanguageAndPalette() {
     using (PremiereGuard form = new PremiereGuard(Process.GetCurrentProcess(), IntPtr.Zero, 0, "render", false, true, false, "mineral")) {
-      List<string> texts = form.Controls.Cast<Control>().Select(c => c.Text).ToList();
+      List<string> texts = new List<string>();
+      foreach (Control control in form.Controls) texts.Add(control.Text);
       Assert.Contains("Exportando áudio no Premiere", texts);
       Assert.Contains("Liberar proteção", texts);
       Assert.Equal(PremiereGuard.PaletteColor("panel", false, "mineral"), form.BackColor);
     }
     Assert.NotEqual(PremiereGuard.PaletteColor("panel", false, "warm"), PremiereGuard.PaletteColor("panel", false, "mineral"));
     Assert.NotEqual(PremiereGuard.PaletteColor("panel", true, "warm"), PremiereGuard.PaletteColor("panel", false, "warm"));
-    Assert.Throws<ArgumentException>(() => PremiereGuard.PaletteColor("unknown", true, "warm"));
+    Assert.Throws<ArgumentException>(delegate { PremiereGuard.PaletteColor("unknown", true, "warm"); });
   }
 
   [Theory]
@@ -126,7 +129,7 @@ public sealed class GuardTests : IDisposable {
     string line;
     Process guard = Guard(Process.GetCurrentProcess().Id + " render light pt", out line);
     Thread.Sleep(500);
-    long[] form = Windows().First(w => w[3] == 580);
+    long[] form = Windows().Find(delegate(long[] candidate) { return candidate[3] == 580; });
     Click(form[1] + 459, form[2] + 259);
     long[] box = Confirmation();
     Click(box[1] + box[3] / 2 + 48, box[2] + box[4] - 22);
