@@ -20,12 +20,12 @@ public sealed class GuardTests : IDisposable {
   [DllImport("libX11.so.6")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, long[] e);
   [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
 
-  private Process Start(string file, string arguments, string palette = "warm") {
+  private Process Start(string file, string arguments) {
     ProcessStartInfo info = new ProcessStartInfo(file, arguments) { UseShellExecute = false,
       RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
     info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Stubs, "libkernel32.so");
     info.EnvironmentVariables["LD_LIBRARY_PATH"] = Stubs;
-    info.EnvironmentVariables["DECNOW_PALETTE"] = palette;
+    info.EnvironmentVariables["DECNOW_PALETTE"] = "mineral";
     Process process = Process.Start(info);
     started.Add(process);
     return process;
