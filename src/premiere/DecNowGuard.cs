@@ -64,10 +64,10 @@ internal sealed class PremiereGuard : Form {
   private readonly List<IntPtr> disabledWindows = new List<IntPtr>();
   private bool closing;
 
-  public PremiereGuard(Process parentProcess, IntPtr editorWindow, uint pid, string stage, bool light,
+  public PremiereGuard(Process parentProcess, IntPtr editorWindow, uint processId, string stage, bool light,
       bool pt, bool es = false, string palette = "warm") {
     editor = editorWindow;
-    editorPid = pid;
+    editorPid = processId;
     parent = parentProcess;
     portuguese = pt;
     spanish = es;
